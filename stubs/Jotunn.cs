@@ -128,7 +128,7 @@ namespace Jotunn.Managers
 
         private readonly Dictionary<string, CustomPiece> m_pieces = new Dictionary<string, CustomPiece>();
 
-        // Adds the prefab to ZNetScene's prefabs and to its piece table.
+        // Adds the prefab to ZNetScene's prefabs and keeps the piece, with the piece table its config names.
         public bool AddPiece(CustomPiece customPiece)
         {
             ZNetScene.instance.AddPrefab(customPiece.PiecePrefab);
