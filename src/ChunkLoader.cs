@@ -287,10 +287,7 @@ namespace ChunkLoader
                 result.ReadPixels(new Rect(0, 0, w, h), 0, 0);
                 Color32[] px = result.GetPixels32();
                 for (int i = 0; i < px.Length; i++)
-                {
-                    Color shifted = Shift((Color)px[i], hue);
-                    px[i] = shifted; // implicit float->byte
-                }
+                    px[i] = Shift(px[i], hue); // implicit Color32 -> Color -> Color32
                 result.SetPixels32(px);
                 result.wrapMode = src.wrapMode;
                 result.filterMode = src.filterMode;
