@@ -79,15 +79,15 @@ namespace ChunkLoader
         {
             float hue, sat, v;
             // Looked up before StripWard, which destroys child objects of the prefab.
-            Renderer sharedGuide = LoaderPresentation.FindWardModel(prefab);
+            Renderer wardModel = LoaderPresentation.FindWardModel(prefab);
             // Only the hue of the configured color is used for re-tinting. Saturation and value of
             // each original color are kept.
             Color.RGBToHSV(glow, out hue, out sat, out v);
 
             StripWard(prefab);
             Recolor(prefab, hue);
-            if (sharedGuide != null)
-                LoaderPresentation.SetEmission(sharedGuide, glow);
+            if (wardModel != null)
+                LoaderPresentation.SetEmission(wardModel, glow);
             LoaderPresentation.ReplaceWardGuide(prefab);
 
             // Guarded so a second Configure on the same prefab does not add a second component.
