@@ -528,18 +528,18 @@ namespace ChunkLoader
             ZoneSystem zs = ZoneSystem.instance;
             // One argument array is reused for every Invoke to avoid an allocation per zone.
             object[] args = { null };
-            bool budget = false;
+            bool zoneCreated = false;
             foreach (Vector2i zone in _loadedZoneList)
             {
                 // Zones that are already loaded are poked every tick to keep them alive. After one
                 // poke reports a creation, the rest of the unloaded zones wait for the next tick,
                 // which spreads the cost of creating zones.
-                if (!zs.IsZoneLoaded(new Vector2s(zone)) && budget)
+                if (!zs.IsZoneLoaded(new Vector2s(zone)) && zoneCreated)
                     continue; // only one creation per tick, the rest next tick
                 args[0] = new Vector2s(zone);
                 if ((bool)_pokeLocalZone.Invoke(zs, args))
                 {
-                    budget = true;
+                    zoneCreated = true;
                     Plugin.Debug($"[ChunkLoader] Created local zone {zone.x},{zone.y}");
                 }
             }
