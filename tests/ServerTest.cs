@@ -3,7 +3,6 @@ using System.IO;
 using ChunkLoader;
 using UnityEngine;
 using Xunit;
-using Object = UnityEngine.Object;
 
 // The plug-in's state is static, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -40,10 +39,10 @@ public abstract class ServerTest : IDisposable
 
     public void Dispose()
     {
-        // The world closes, which resets the registry, even when a test has unloaded the plug-in.
-        Object.Destroy(World);
+        // Closes as the host example does; the tick resets the registry also when a test has
+        // unloaded the plug-in.
+        DedicatedServer.Stop(World, PluginObject);
         LoaderRegistry.Tick(0f);
-        Object.Destroy(PluginObject);
         if (File.Exists(ConfigPath))
             File.Delete(ConfigPath);
         Console.SetOut(_console);
